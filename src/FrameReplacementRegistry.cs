@@ -64,7 +64,7 @@ internal static class FrameReplacementRegistry
         EnsureLoaded();
         return !string.IsNullOrWhiteSpace(cardId)
             && Entries.TryGetValue(cardId.Trim(), out var entry)
-            && string.Equals(entry.UiMode?.Trim(), "Ancient", StringComparison.OrdinalIgnoreCase);
+            && string.Equals(entry.UiMode, "Ancient", StringComparison.OrdinalIgnoreCase);
     }
 
     private sealed class FrameDocument

@@ -34,18 +34,20 @@ public class Image : Resource
 {
     internal byte[]? Data { get; private set; }
 
-    public Error LoadPngFromBuffer(byte[] buffer) => Accept(buffer, 0, 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A);
+    public Error LoadPngFromBuffer(byte[] buffer) => Accept(buffer, HasAt(buffer, 0, [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A]));
 
-    public Error LoadJpgFromBuffer(byte[] buffer) => Accept(buffer, 0, 0xFF, 0xD8, 0xFF);
+    public Error LoadJpgFromBuffer(byte[] buffer) => Accept(buffer, HasAt(buffer, 0, [0xFF, 0xD8, 0xFF]));
 
-    public Error LoadWebpFromBuffer(byte[] buffer) =>
-        Accept(buffer, 0, "RIFF"u8.ToArray()) == Error.Ok ? Accept(buffer, 8, "WEBP"u8.ToArray()) : Error.FileCorrupt;
+    public Error LoadWebpFromBuffer(byte[] buffer) => Accept(buffer, HasAt(buffer, 0, "RIFF"u8) && HasAt(buffer, 8, "WEBP"u8));
 
-    public Error LoadBmpFromBuffer(byte[] buffer) => Accept(buffer, 0, "BM"u8.ToArray());
+    public Error LoadBmpFromBuffer(byte[] buffer) => Accept(buffer, HasAt(buffer, 0, "BM"u8));
 
-    private Error Accept(byte[] buffer, int offset, params byte[] signature)
+    private static bool HasAt(byte[] buffer, int offset, ReadOnlySpan<byte> signature) =>
+        buffer.Length >= offset + signature.Length && buffer.AsSpan(offset, signature.Length).SequenceEqual(signature);
+
+    private Error Accept(byte[] buffer, bool recognised)
     {
-        if (buffer.Length < offset + signature.Length || !buffer.AsSpan(offset, signature.Length).SequenceEqual(signature))
+        if (!recognised)
         {
             return Error.FileCorrupt;
         }

@@ -18,8 +18,8 @@ namespace MegaCrit.Sts2.Core.Nodes.Cards
     {
         private readonly Label _titleLabel = new() { Name = "TitleLabel" };
         private readonly RichTextLabel _descriptionLabel = new() { Name = "DescriptionLabel" };
-        private TextureRect _portrait = new() { Name = "Portrait" };
-        private TextureRect _ancientPortrait = new() { Name = "AncientPortrait" };
+        private readonly TextureRect _portrait = new() { Name = "Portrait" };
+        private readonly TextureRect _ancientPortrait = new() { Name = "AncientPortrait" };
         private CardModel? _model;
 
         public NCard()
@@ -179,11 +179,20 @@ namespace MegaCrit.Sts2.Core.Nodes.HoverTips
         public static NHoverTipSet CreateAndShow(Node owner, IEnumerable<IHoverTip> tips)
         {
             var set = new NHoverTipSet { Name = "HoverTipSet", Tips = tips.ToList() };
+            owner.AddChild(set);
             ShownSets.Add(set);
             return set;
         }
 
-        public static void Clear() => ShownSets.Clear();
+        public static void Clear()
+        {
+            foreach (var set in ShownSets)
+            {
+                set.QueueFree();
+            }
+
+            ShownSets.Clear();
+        }
 
         public void SetAlignmentForCardHolder(NCardHolder holder) =>
             SetAlignment(holder, HoverTip.GetHoverTipAlignment(holder));
@@ -203,8 +212,8 @@ namespace MegaCrit.Sts2.Core.Nodes.Screens
     /// </summary>
     public partial class NInspectCardScreen : Control
     {
-        private NCard _card = new();
-        private Control _hoverTipRect = new() { Name = "HoverTipRect" };
+        private readonly NCard _card = new();
+        private readonly Control _hoverTipRect = new() { Name = "HoverTipRect" };
 
         public NInspectCardScreen()
         {
