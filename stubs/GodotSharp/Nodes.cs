@@ -167,7 +167,7 @@ public class SceneTree
             }
         }
 
-        foreach (var node in _deleteQueue.ToList())
+        foreach (var node in _deleteQueue)
         {
             node.Free();
         }
