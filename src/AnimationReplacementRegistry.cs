@@ -323,7 +323,7 @@ internal static partial class AnimationReplacementRegistry
         }
 
         var frame = session.Entry.Frames[Math.Clamp(session.FrameIndex, 0, session.Entry.Frames.Count - 1)];
-        var texture = LoadTexture(frame.Image);
+        var texture = LoadTexture(frame.Image.Trim());
         foreach (var binding in session.Bindings)
         {
             if (binding.Target == null || !GodotObject.IsInstanceValid(binding.Target))

@@ -49,14 +49,15 @@ internal static class CardReplacementRegistry
             foreach (var entry in document.Entries)
             {
                 // An entry needs both a card id and an image. A duplicate trimmed id replaces the
-                // earlier entry.
+                // earlier entry; the image path is kept trimmed, as it is loaded and matched.
                 if (string.IsNullOrWhiteSpace(entry.CardId) || string.IsNullOrWhiteSpace(entry.Image))
                 {
                     continue;
                 }
 
+                entry.Image = entry.Image.Trim();
                 Entries[Normalize(entry.CardId)] = entry;
-                ImagePaths.Add(entry.Image.Trim());
+                ImagePaths.Add(entry.Image);
             }
         }
         catch (Exception ex)

@@ -211,7 +211,9 @@ internal static class FontRuntimeApplier
 
     private static void ClearPreviouslyAppliedFonts(Node root, int depth)
     {
-        if (depth > MaxScanDepth)
+        // The card itself is depth zero here, so this reaches the same nine levels below it as the
+        // apply scan.
+        if (depth > MaxScanDepth + 1)
         {
             return;
         }
