@@ -66,7 +66,8 @@ internal static partial class AnimationReplacementRegistry
                 Entries[entry.CardId.Trim()] = entry;
                 foreach (var frame in entry.Frames)
                 {
-                    AnimationTexturePaths.Add(frame.Image.Trim());
+                    frame.Image = frame.Image.Trim();
+                    AnimationTexturePaths.Add(frame.Image);
                 }
             }
         }
@@ -323,7 +324,7 @@ internal static partial class AnimationReplacementRegistry
         }
 
         var frame = session.Entry.Frames[Math.Clamp(session.FrameIndex, 0, session.Entry.Frames.Count - 1)];
-        var texture = LoadTexture(frame.Image.Trim());
+        var texture = LoadTexture(frame.Image);
         foreach (var binding in session.Bindings)
         {
             if (binding.Target == null || !GodotObject.IsInstanceValid(binding.Target))
