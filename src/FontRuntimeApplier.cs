@@ -255,8 +255,7 @@ internal static class FontRuntimeApplier
             return control;
         }
 
-        var named = FindNodeByName(root, pathOrName, MaxScanDepth);
-        return named as Control;
+        return FindNodeByName(root, pathOrName, MaxScanDepth) as Control;
     }
 
     private static Node FindNodeByName(Node root, string name, int depth)
