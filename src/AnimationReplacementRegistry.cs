@@ -1,6 +1,5 @@
 using System.Text.Json.Serialization;
 using Godot;
-using GD = Godot.GD;
 using FileAccess = Godot.FileAccess;
 
 namespace project_export_mod;
